@@ -22,7 +22,7 @@ namespace SWAInstallTool
         private static string resourcesPath = Path.Combine(installPath, "Resources");
         private static string downloadPath = Path.Combine(Path.GetTempPath(), "SWAV2_Downloads");
         
-        private static string zipUrl = "https://downloads.example/api/download/SWAV2.zip";
+        private static string zipUrl = Environment.GetEnvironmentVariable("SWAV2_DOWNLOAD_URL") ?? "https://downloads.example/api/download/SWAV2.zip";
         private static string zipPath = "";
         private static string exePath = "";
         private static string swav2ExePath = "";
@@ -31,8 +31,8 @@ namespace SWAInstallTool
         private static bool createShortcut = true;
         
         private static bool quietMode = false;
-        private static string autoUpdateCheckUrl = "https://updates.example/raw/autoupdate";
-        private static string zipFileExpectedHash = "";
+        private static string autoUpdateCheckUrl = Environment.GetEnvironmentVariable("SWAV2_AUTOUPDATE_URL") ?? "https://updates.example/raw/autoupdate";
+        private static string zipFileExpectedHash = Environment.GetEnvironmentVariable("SWAV2_ZIP_SHA256") ?? "";
 
         static async Task Main(string[] args)
         {
