@@ -94,10 +94,10 @@ namespace SWASetup.Tests
                 var output = process.StandardOutput.ReadToEndAsync();
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
-                if (!process.WaitForExit(60000))
+                if (!process.WaitForExit(30000))
                 {
                     process.Kill(true);
-                    throw new TimeoutException($"SWASetup {arg} did not end; it printed:\n{output.Result}");
+                    throw new TimeoutException($"SWASetup {arg} did not end within 30 s.");
                 }
                 return (process.ExitCode, output.Result);
             }
