@@ -618,7 +618,17 @@ namespace SWAInstallTool
             }
             
             bool foundAnything = false;
-            CloseRunningProcess("SWA V2.exe");
+            try
+            {
+                CloseRunningProcess("SWA V2.exe");
+            }
+            catch (Exception ex) when (!keepConfigFiles)
+            {
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine($"\nUninstallation failed: {ex.Message}");
+                Console.ResetColor();
+                return;
+            }
             
             if (Directory.Exists(installPath))
             {

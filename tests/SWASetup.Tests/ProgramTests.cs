@@ -103,6 +103,14 @@ namespace SWASetup.Tests
             }
         }
 
+        // A copy of sleep named "SWA V2" stands for the running app.
+        private Process StartRunningApp()
+        {
+            string runningCopy = Path.Combine(root, "SWA V2");
+            File.Copy("/bin/sleep", runningCopy);
+            return Process.Start(runningCopy, "60");
+        }
+
         private void Install()
         {
             StartServer("0");
@@ -139,9 +147,7 @@ namespace SWASetup.Tests
             Assert.Equal(1, Run("-update").ExitCode);
             Install();
             File.WriteAllText(ExePath, "old");
-            string runningCopy = Path.Combine(root, "SWA V2");
-            File.Copy("/bin/sleep", runningCopy);
-            using (var running = Process.Start(runningCopy, "60"))
+            using (var running = StartRunningApp())
             {
                 Assert.Equal(0, Run("-update").ExitCode);
 
@@ -169,8 +175,15 @@ namespace SWASetup.Tests
         public void RemoveDeletesTheFolderAndTheShortcut()
         {
             Install();
+            using (var running = StartRunningApp())
+            {
+                // Menu: 3 is Uninstall; "n" keeps the running app open, which cancels the uninstall.
+                Assert.Contains("Uninstallation failed", Run("", "3\nn\n").Output);
+                Assert.True(File.Exists(ExePath));
 
-            Assert.Equal(0, Run("-remove").ExitCode);
+                Assert.Equal(0, Run("-remove").ExitCode);
+                Assert.True(running.WaitForExit(5000));
+            }
 
             Assert.False(Directory.Exists(InstallPath));
             Assert.False(File.Exists(ShortcutPath));
