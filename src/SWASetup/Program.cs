@@ -152,7 +152,7 @@ namespace SWAInstallTool
         {
             try
             {
-                using (var client = new System.Net.Http.HttpClient())
+                using (var client = new HttpClient())
                 {
                     client.Timeout = TimeSpan.FromSeconds(5);
                     string response = await client.GetStringAsync(autoUpdateCheckUrl);
@@ -744,7 +744,7 @@ namespace SWAInstallTool
             bool validInput = false;
             while (!validInput)
             {
-                Console.Write($"Create desktop shortcut? [Y/n]: ");
+                Console.Write("Create desktop shortcut? [Y/n]: ");
                 string input = Console.ReadLine();
                 if (string.IsNullOrEmpty(input) || input.ToLower() == "y")
                 {
@@ -758,7 +758,7 @@ namespace SWAInstallTool
                 }
                 else
                 {
-                    Console.WriteLine($"Invalid input. Please enter 'y' for yes or 'n' for no.");
+                    Console.WriteLine("Invalid input. Please enter 'y' for yes or 'n' for no.");
                 }
             }
         }
